@@ -4,7 +4,7 @@ using static ISH.IshController;
 
 if (args.Length < 2)
 {
-    Console.WriteLine("usage: Example psdt-file srec-file type:id:text...");
+    Console.WriteLine("usage: Example psdt srec type:id:text...");
     return 1;
 }
 IntPtr ish = OpenIsh();

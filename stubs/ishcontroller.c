@@ -1,4 +1,4 @@
-/* Stand-in for the vendor's ishcontroller.dll: a small model of the calls IshController makes. */
+/* Stand-in for the vendor's ishcontroller.dll, modelled on IshController's calls. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -86,10 +86,7 @@ void ReadISH(Ish *h, u16 type, u16 id, u8 **data, u64 *size)
 
 void ReadVitualMemory(Ish *h, u32 start, u32 end, u8 **out) { *out = start < end && end <= FLASH ? h->flash + start : NULL; }
 
-void EraseVirtualMemory(Ish *h, u32 start, u32 end)
-{
-    if (start < end && end <= FLASH) memset(h->flash + start, 0xFF, end - start);
-}
+void EraseVirtualMemory(Ish *h, u32 start, u32 end) { if (start < end && end <= FLASH) memset(h->flash + start, 0xFF, end - start); }
 
 static u32 partitions(Ish *h) { return h->psdt ? h->psdt->count : 0; }
 
@@ -164,20 +161,14 @@ int is_in_section(Ish *h, u32 type, const u16 *section)
     return e && e->first <= type && type <= e->last;
 }
 
-void initDefaultISHHeaderPartition(Ish *h, u32 start)
-{
-    memcpy(h->flash + start, (u32[]){ 1, 0 }, 8);
-}
+void initDefaultISHHeaderPartition(Ish *h, u32 start) { memcpy(h->flash + start, (u32[]){ 1, 0 }, 8); }
 
 void BuildDefaultISHHeaders(Ish *h)
 {
     for (u32 i = 0; i < partitions(h); i++) initDefaultISHHeaderPartition(h, h->psdt->parts[i].start);
 }
 
-void SetBlockISHVersion(Ish *h, u64 blockAddress, u64 baseaddress, int version)
-{
-    *(u32 *)(h->flash + blockAddress - baseaddress) = version;
-}
+void SetBlockISHVersion(Ish *h, u64 blockAddress, u64 baseaddress, int version) { *(u32 *)(h->flash + blockAddress - baseaddress) = version; }
 
 void EraseCodeplugVirtualMemory(Ish *h)
 {

@@ -93,8 +93,8 @@ public class IshControllerTests
         read_psdt_header(ish, out UInt64 version, out UInt64 active, out UInt64 size);
         Assert.Equal((1ul, 1ul, 0x100000ul), (version, active, size));
         int types = 0;
-        read_psdt(ish, t => types++, out UInt64 cs, out UInt64 ce, out _, out _, out _, out _, out _, out UInt64 ue, 0x8000000);
-        Assert.Equal((0x8001000ul, 0x8009000ul, 0x800C000ul), (cs, ce, ue));
+        read_psdt(ish, t => types++, out UInt64 cs, out UInt64 ce, out UInt64 ss, out UInt64 se, out UInt64 ts, out UInt64 te, out UInt64 us, out UInt64 ue, 0x8000000);
+        Assert.Equal((0x8001000ul, 0x8009000ul, 0x8009000ul, 0x800A000ul, 0x800A000ul, 0x800B000ul, 0x800B000ul, 0x800C000ul), (cs, ce, ss, se, ts, te, us, ue));
         read_partition(ish, t => types++, out cs, out ce, "NONE", 0);
         Assert.Equal((0x6F, 0ul, 0ul), (types, cs, ce));
         Assert.Equal((true, 0x9000u, 0xA000u), (get_psdt_location(ish, "SECP", out UInt32 start, out UInt32 end), start, end));
@@ -106,7 +106,7 @@ public class IshControllerTests
     public void Headers()
     {
         IntPtr ish = Open();
-        read_psdt(ish, t => { }, out UInt64 cs, out _, out _, out _, out _, out _, out _, out _, 0x8000000);
+        read_partition(ish, t => { }, out UInt64 cs, out _, "CPLG", 0x8000000);
         SetBlockISHVersion(ish, cs, 0x8000000, 7);
         Assert.Equal((7, 1), (Word(ish, 0x1000), Word(ish, 0xB000)));
         EraseCodeplugVirtualMemory(ish);
