@@ -38,8 +38,9 @@ void copyByteToBuff(Memory *m, u8 *b, int offset)
 int GetCheckSum(Memory *m, u32 *r, u64 length)
 {
     *r = 0;
-    for (u64 i = 0; length <= m->size && i < length; i++) *r += m->data[i];
-    return length <= m->size;
+    if (length > m->size) return 0;
+    for (u64 i = 0; i < length; i++) *r += m->data[i];
+    return 1;
 }
 
 u32 initVirtualFlashMemory(Ish *h) { h->psdt = NULL; memset(h->flash, 0xFF, FLASH); return FLASH; }
@@ -47,9 +48,10 @@ Ish *OpenIsh(void) { current = calloc(1, sizeof(Ish)); initVirtualFlashMemory(cu
 
 int TerminateISH(Ish *h)
 {
-    for (Item *i = h ? h->items : NULL, *next; i; i = next) { next = i->next; free(i->data); free(i); }
-    if (h) h->items = NULL;
-    return h != NULL;
+    if (!h) return 0;
+    for (Item *i = h->items, *next; i; i = next) { next = i->next; free(i->data); free(i); }
+    h->items = NULL;
+    return 1;
 }
 
 Ish *Close_Ish(Ish *h)
