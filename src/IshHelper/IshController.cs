@@ -57,15 +57,15 @@ namespace ISH
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         public static extern bool GetCheckSum(IntPtr ishMem, out UInt32 result, UInt64 length);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, BestFitMapping = false, ThrowOnUnmappableChar = true)]
-        public static extern void PutPSDTInMemory(IntPtr ishMem, [MarshalAs(UnmanagedType.AnsiBStr)] string fileName, UInt32 base_address);
+        public static extern void PutPSDTInMemory(IntPtr ish, [MarshalAs(UnmanagedType.AnsiBStr)] string fileName, UInt32 base_address);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, BestFitMapping = false, ThrowOnUnmappableChar = true)]
-        public static extern void PutCodeplugInMemory(IntPtr ishMem, [MarshalAs(UnmanagedType.AnsiBStr)] string fileName, [MarshalAs(UnmanagedType.AnsiBStr)] string section_id, int srcIshVersion);
+        public static extern void PutCodeplugInMemory(IntPtr ish, [MarshalAs(UnmanagedType.AnsiBStr)] string fileName, [MarshalAs(UnmanagedType.AnsiBStr)] string section_id, int srcIshVersion);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void SetBlockISHVersion(IntPtr ishMem, UInt64 blockAdress, UInt64 baseaddress, int ishVersion);
+        public static extern void SetBlockISHVersion(IntPtr ish, UInt64 blockAdress, UInt64 baseaddress, int ishVersion);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void EraseCodeplugVirtualMemory(IntPtr ishMem);
+        public static extern void EraseCodeplugVirtualMemory(IntPtr ish);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void BuildDefaultISHHeaders(IntPtr ishMem);
+        public static extern void BuildDefaultISHHeaders(IntPtr ish);
 
         static IshController()
         {
