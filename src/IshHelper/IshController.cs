@@ -61,7 +61,7 @@ namespace ISH
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, BestFitMapping = false, ThrowOnUnmappableChar = true)]
         public static extern void PutCodeplugInMemory(IntPtr ish, [MarshalAs(UnmanagedType.AnsiBStr)] string fileName, [MarshalAs(UnmanagedType.AnsiBStr)] string section_id, int srcIshVersion);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void SetBlockISHVersion(IntPtr ish, UInt64 blockAdress, UInt64 baseaddress, int ishVersion);
+        public static extern void SetBlockISHVersion(IntPtr ish, UInt64 blockAddress, UInt64 baseaddress, int ishVersion);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern void EraseCodeplugVirtualMemory(IntPtr ish);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl)]
