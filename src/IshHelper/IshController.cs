@@ -49,7 +49,7 @@ namespace ISH
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern void read_psdt_header(IntPtr ish, out UInt64 PSDTVersionNumber, out UInt64 ActivePartitionFlag, out UInt64 FlashSize);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, BestFitMapping = false, ThrowOnUnmappableChar = true)]
-        public static extern void read_partition(IntPtr ish, DAddIshItemInfo AddItems, out UInt64 CPLGStart, out UInt64 CPLGEnd, [MarshalAs(UnmanagedType.AnsiBStr)] string partName, UInt64 baseaddress);
+        public static extern void read_partition(IntPtr ish, DAddIshItemInfo AddItems, out UInt64 partStart, out UInt64 partEnd, [MarshalAs(UnmanagedType.AnsiBStr)] string partName, UInt64 baseaddress);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
         public static extern bool is_in_section(IntPtr ish, UInt32 ISH_Type, string section_id);
         [DllImport("ishcontroller.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, BestFitMapping = false, ThrowOnUnmappableChar = true)]
