@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace ISH
 {
-    public delegate void DAddIshItemInfo(UInt16 strishInfo);
+    public delegate void DAddIshItemInfo(UInt16 ishType);
     public static class IshController
     {
         private const string PathVariable = "PATH";
