@@ -76,7 +76,7 @@ namespace ISH
         private static string GetPlatformSpecificDependencyPath()
         {
             string subdir = (Environment.Is64BitProcess ? "64" : "32");
-            return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), $"{subdir}Bit\\");
+            return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), $"{subdir}Bit\\");
         }
 
         private static void AddEnvironmentPaths(params string[] paths)
